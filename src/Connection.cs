@@ -17,6 +17,8 @@ internal class Connection
 	public MessageFilter[] filters;
 	public SByteArray maskBytes;
 	public SConfigList configList;
+	public ConnectFlag Prompt;
+	public SSPA SSPA;
 
 	public Connection(Device device, uint deviceId, ProtocolId protocolId, uint flags, uint baudRate, string name)
 	{
