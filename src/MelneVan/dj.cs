@@ -21,7 +21,7 @@ namespace MelneVan
 
     public class CanDataModel : INotifyPropertyChanged
     {
-        internal Device device;
+        internal Device device = new Device();
         internal CancellationTokenSource cancelSource;
         internal int channelIndex; // Device Number of active device.
 
@@ -170,10 +170,17 @@ namespace MelneVan
             return System.DateTime.Now.ToString("yyyy/MM/dd");
         }
 
+        // Save the trace as CSV, a line a message. The path may hold folders.
+        public void SaveCanTrace(string path)
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)));
+            System.IO.File.WriteAllLines(path, CanMsgList.Select(m => m.Timestamp + "," + m.Data));
+        }
+
         public List<J2534Dll> Dlls => device.Devices; // List of dlls. 
 
         // use the Dll.
-        internal void AddDll(J2534Dll p) => device.selectedDevice = p; //set which dll will be used. called from DataGrid.
+        internal void AddDll(J2534Dll p) { channelIndex = Dlls.IndexOf(p); device.selectedDevice = p; } //set which dll will be used. called from DataGrid.
 
         // Connect to the firmware with the selected dll.
         public int Connect()
@@ -208,13 +215,13 @@ namespace MelneVan
 
                 //Setup filters if there is any. As an example CAN id 7E8.
                 uint filterId = default(uint);
-                int pMaskMsg;
-                int pPatternMsg;
-                int pFlowControlMsg;
+                IntPtr pMaskMsg;
+                IntPtr pPatternMsg;
+                IntPtr pFlowControlMsg;
 
                 bool v3_0 = device.selectedDevice.FunctionLibrary.InterfaceVersion.StartsWith("0304");
 
-                pMaskMsg = (int)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg))); // Marshal Mallocs don't keep track of what memory they point to, so just create and leak 3 to weave through other function calls.
+                pMaskMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg))); // Marshal Mallocs don't keep track of what memory they point to, so just create and leak 3 to weave through other function calls.
 
                 if (v3_0)
                 {
@@ -227,11 +234,12 @@ namespace MelneVan
                     pFlowControlMsg_v4.Data[0] = 0x07;
                     pFlowControlMsg_v4.Data[1] = 0xE0;
 
-                    pPatternMsg = (int)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(J2534DotNet.V0404.PassThruMsg)));
-                    pFlowControlMsg = (int)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(J2534DotNet.V0404.PassThruMsg)));
+                    pPatternMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(J2534DotNet.V0404.PassThruMsg)));
+                    pFlowControlMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(J2534DotNet.V0404.PassThruMsg)));
 
                     Marshal.StructureToPtr(pPatternMsg_v4, (IntPtr)(pPatternMsg), false);
                     Marshal.StructureToPtr(pFlowControlMsg_v4, (IntPtr)(pFlowControlMsg), false);
+                    Marshal.StructureToPtr(new J2534DotNet.V0404.PassThruMsg(0, J2534DotNet.V0404.RxStatus.ISO15765_FIRST_FRAME, J2534DotNet.V0404.TxFlag.NONE, J2534DotNet.V0404.ProtocolID.SW_ISO15765_PS, 0x0), pMaskMsg, false);
                 }
                 else
                 {
@@ -244,11 +252,12 @@ namespace MelneVan
                     pFlowControlMsg_v22.Data[0] = 0x07;
                     pFlowControlMsg_v22.Data[1] = 0xE0;
 
-                    pPatternMsg = (int)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg)));
-                    pFlowControlMsg = (int)Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg)));
+                    pPatternMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg)));
+                    pFlowControlMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg)));
 
                     Marshal.StructureToPtr(pPatternMsg_v22, (IntPtr)(pPatternMsg), false);
                     Marshal.StructureToPtr(pFlowControlMsg_v22, (IntPtr)(pFlowControlMsg), false);
+                    Marshal.StructureToPtr(new PassThruMsg(ProtocolId.SW_ISO15765_PS, RxFlag.ISO15765_FIRST_FRAME, 0x0), pMaskMsg, false);
                 }
 
                 //Start setup filter to IDs.
