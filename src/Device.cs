@@ -90,9 +90,8 @@ public class J2534Dll
 	internal void Connect(int protocolId, int baudRate, int flags)
 	{
 		var protocol = (ProtocolId)protocolId;
-		uint bitRate = CanDataModel.GetProtocolValue(protocol);
 		device.channel.Open(out deviceId);
-		device.channel.Connect(deviceId, protocol, (uint)flags, bitRate, out channelId);
+		device.channel.Connect(deviceId, protocol, (uint)flags, (uint)baudRate, out channelId);
 
 		var connection = new Connection(device, channelId, protocol, (uint)flags, (uint)baudRate, Name);
 		connection.Prompt = (ConnectFlag)flags;
@@ -101,7 +100,7 @@ public class J2534Dll
 			connection.configList.configList.Add(new SConfig { parameter = ConfigParamId.J1962_PINS });
 			connection.configList.numOfParams = 1;
 			device.channel.Ioctl(channelId, IoctlId.GET_CONFIG, ref connection.configList);
-			connection.SSPA = new SSPA { Protocol = protocol, BitRate = bitRate / 1000, Port = connection.configList.configList[0].value };
+			connection.SSPA = new SSPA { Protocol = protocol, BitRate = (uint)baudRate / 1000, Port = connection.configList.configList[0].value };
 		}
 		device.Connections[device.Devices.IndexOf(this)] = connection;
 		IsConnected = true;

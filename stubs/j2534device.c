@@ -13,6 +13,7 @@
 #define ERR_INVALID_PROTOCOL_ID 0x03
 #define ERR_INVALID_IOCTL_ID 0x0F
 #define ERR_BUFFER_EMPTY 0x10
+#define ERR_INVALID_BAUDRATE 0x19
 #define ERR_INVALID_DEVICE_ID 0x1A
 
 #define CAN 0x05
@@ -71,6 +72,8 @@ long PassThruConnect(uint32_t deviceID, uint32_t protocolID, uint32_t flags, uin
 	if (protocolID != CAN && protocolID != ISO15765 && protocolID != CAN_PS && protocolID != ISO15765_PS
 		&& protocolID != SW_ISO15765_PS && protocolID != SW_CAN_PS)
 		return fail(ERR_INVALID_PROTOCOL_ID, "protocol not supported by this device");
+	if (baudRate < 33000 || baudRate > 1000000)
+		return fail(ERR_INVALID_BAUDRATE, "bit rate not supported by this device");
 	const char *path = getenv("J2534_FRAMES");
 	frames = path ? fopen(path, "r") : NULL;
 	clock_gettime(CLOCK_MONOTONIC, &connected_at);

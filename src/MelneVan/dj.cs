@@ -188,13 +188,13 @@ namespace MelneVan
             try
             {
                 int flags = default(int);
-                int baud = 34; // Default to 34 = (TOYOTA CH/GM LAN)
+                int baud = (int)GetProtocolValue(Globals.an.gv.jp.Protocol); // The protocol's bit rate.
                 flags = 0;
 
                 // Using J2534-2 or -3.
                 if (device.selectedDevice.FunctionLibrary.Harness == "MongoosePro_II")
                 {
-                    baud = (int)Globals.an.gv.jp.Protocol;
+                    baud = (int)GetProtocolValue(Globals.an.gv.jp.Protocol);
                     flags = (int)device.Connections[channelIndex].Prompt;
 
                     if (Globals.an.gv.jp.Protocol == ProtocolId.CAN)
