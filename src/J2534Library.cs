@@ -148,8 +148,8 @@ internal class J2534Library
 		jmutex.ReleaseMutex();
 		if (err != (int)J2534Err.STATUS_NOERROR)
 		{
-			if (numMsgs == 0)
-				return;
+			if (err == (int)J2534Err.ERR_TIMEOUT)
+				return; // fewer messages than asked for came in the timeout: numMsgs holds them.
 			var errMsg = new StringBuilder(80);
 			GetLastError(errMsg);
 			throw new DeviceException2((J2534Err)err, errMsg);

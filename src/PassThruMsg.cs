@@ -71,6 +71,7 @@ public enum ProtocolId : uint
 internal enum J2534Err
 {
 	STATUS_NOERROR = 0x00,
+	ERR_TIMEOUT = 0x09,
 	ERR_BUFFER_EMPTY = 0x10
 }
 

@@ -11,6 +11,7 @@
 #define ERR_NOT_SUPPORTED 0x01
 #define ERR_INVALID_CHANNEL_ID 0x02
 #define ERR_INVALID_PROTOCOL_ID 0x03
+#define ERR_TIMEOUT 0x09
 #define ERR_INVALID_IOCTL_ID 0x0F
 #define ERR_BUFFER_EMPTY 0x10
 #define ERR_INVALID_BAUDRATE 0x19
@@ -124,15 +125,16 @@ long PassThruReadMsgs(uint32_t channelID, PASSTHRU_MSG *pMsg, uint32_t *pNumMsgs
 {
 	if (no_channel(channelID))
 		return fail(ERR_INVALID_CHANNEL_ID, "no such channel connected");
-	uint32_t n = 0;
-	while (n < *pNumMsgs && next_frame(&pMsg[n]))
+	uint32_t n = 0, asked = *pNumMsgs;
+	while (n < asked && next_frame(&pMsg[n]))
 		n++;
 	*pNumMsgs = n;
-	if (n > 0)
+	if (n == asked)
 		return STATUS_NOERROR;
+	/* Fewer than asked for: none comes in the timeout. */
 	struct timespec wait = { timeout / 1000, (timeout % 1000) * 1000000L };
 	nanosleep(&wait, NULL);
-	return fail(ERR_BUFFER_EMPTY, "no message received");
+	return n > 0 ? fail(ERR_TIMEOUT, "fewer messages received than asked for") : fail(ERR_BUFFER_EMPTY, "no message received");
 }
 
 long PassThruStartMsgFilter(uint32_t channelID, uint32_t filterType, PASSTHRU_MSG *pMaskMsg,

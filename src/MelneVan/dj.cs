@@ -113,8 +113,9 @@ namespace MelneVan
                 catch (DeviceException2 ex)
                 {
                     if ((ErrorCode)ex.ErrorCode != ErrorCode.BUFFER_EMPTY)
-                    {   // Other errors such as “FAILED” or “DEVICE_NOT_CONNECTED”, “TIMEOUT”. or NOT_SUPPORTED (bandwith monitor)
+                    {   // Other errors such as “FAILED” or “DEVICE_NOT_CONNECTED”. or NOT_SUPPORTED (bandwith monitor)
                         AddStatus(device.LogPrefix + Lang.ReceiveMessageError + " - " + ex.ErrorDescription());
+                        break; // break so as not to flood log.
                     }
                 }
                 catch (Exception ex)

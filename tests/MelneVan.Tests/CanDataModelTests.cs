@@ -89,6 +89,16 @@ public class CanDataModelTests : IDisposable
 	}
 
 	[Fact]
+	public void StopsReadingWhenTheDeviceFails()
+	{
+		Connected();
+		model.device.channel.Disconnect(model.device.Connections[0].deviceId); // closed behind the model's back
+		model.ReadCanMsg();
+		Until(() => Logged(Lang.ReceiveThreadClosed));
+		Assert.Single(model.Status, e => e.Data.Contains(Lang.ReceiveMessageError));
+	}
+
+	[Fact]
 	public void ClearsTheMessageList()
 	{
 		Read("00 00 07 E8 01");
