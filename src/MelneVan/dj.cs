@@ -58,16 +58,16 @@ namespace MelneVan
             return (bool)result;
         }
 
-        public List<CanDataModel.LogEntry> Status { get { return statusLog; } }
+        public List<CanDataModel.LogEntry> Status { get { lock (statusLog) return new List<CanDataModel.LogEntry>(statusLog); } }
 
         public void ClearCanMsgList()
         {
-            canMessages.Clear();
+            lock (canMessages) canMessages.Clear();
             OnPropertyChanged("CanMsgCount");
         }
 
         // Used for upload trace.
-        public List<PassThruMsgTxt> CanMsgList { get { return canMessages; } }
+        public List<PassThruMsgTxt> CanMsgList { get { lock (canMessages) return new List<PassThruMsgTxt>(canMessages); } }
         public uint CanMsgCount { get { return (uint)canMessages.Count; } }
 
         // For dlls.
@@ -76,12 +76,12 @@ namespace MelneVan
         // Add a message to Receieve Monitor list.
         private void AddCanMessage(PassThruMsg p)
         {
-            canMessages.Add(new PassThruMsgTxt(p));
+            lock (canMessages) canMessages.Add(new PassThruMsgTxt(p));
             OnPropertyChanged("CanMsgCount");
         } 
 
         // Add a message to Status Monitor list.
-        private void AddStatus(string p) { statusLog.Add(new CanDataModel.LogEntry() { Time = GetTickStamp(), Data = p }); OnPropertyChanged("Status"); }
+        private void AddStatus(string p) { lock (statusLog) statusLog.Add(new CanDataModel.LogEntry() { Time = GetTickStamp(), Data = p }); OnPropertyChanged("Status"); }
 
         // Receive loop.
         private async Task ReadLoopAsync(CancellationToken p)
@@ -163,7 +163,7 @@ namespace MelneVan
 
         public string TimeStamp()
         {
-            return CanMsgList[CanMsgList.Count - 1].Timestamp.ToString();
+            lock (canMessages) return canMessages[canMessages.Count - 1].Timestamp.ToString();
         }
 
         public string DateNow()

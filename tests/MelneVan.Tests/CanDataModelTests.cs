@@ -123,6 +123,18 @@ public class CanDataModelTests : IDisposable
 			File.ReadAllLines(path));
 	}
 
+	[Fact]
+	public void SavesTheTraceWhileReading()
+	{
+		string[] frames = Enumerable.Range(0, 20000).Select(i => "00 00 07 E8 02 " + (i >> 8).ToString("X2") + " " + (i & 0xFF).ToString("X2")).ToArray();
+		Connected(frames);
+		model.ReadCanMsg();
+		string path = Path.Combine(folder, "trace.csv");
+		Until(() => { model.SaveCanTrace(path); return model.CanMsgCount == frames.Length; });
+		model.SaveCanTrace(path);
+		Assert.Equal(frames.Length, File.ReadAllLines(path).Length);
+	}
+
 	public static class RecordingHost
 	{
 		public static object[] Received;
