@@ -149,7 +149,7 @@ internal class J2534Channel
 		finally
 		{
 			Marshal.DestroyStructure(intPtr2, sConfigList.GetType());
-			Marshal.DestroyStructure(intPtr, sConfigArray2.GetType());
+			Marshal.DestroyStructure(intPtr, typeof(SCONFIG));
 			Marshal.FreeHGlobal(intPtr2);
 			Marshal.FreeHGlobal(intPtr);
 		}

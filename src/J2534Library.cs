@@ -41,7 +41,8 @@ internal class J2534Library
 	public J2534Library(string _dllName)
 	{
 		dllName = _dllName;
-		loadLibrary(dllName);
+		if (!loadLibrary(dllName))
+			throw new DllNotFoundException(dllName);
 	}
 
 	public void Unload()
@@ -219,6 +220,8 @@ internal class J2534Library
 		jmutex.ReleaseMutex();
 		if (err != (int)J2534Err.STATUS_NOERROR)
 		{
+			Marshal.FreeHGlobal(verAlloc);
+			Marshal.FreeHGlobal(nameAlloc);
 			var errMsg = new StringBuilder(80);
 			GetLastError(errMsg);
 			throw new DeviceException2((J2534Err)err, errMsg);
