@@ -55,12 +55,12 @@ namespace MelneVan
 				new KeyValuePair<string, string>("Comment", ComentTb.Text)
 			};
 
-			var postData = new FormUrlEncodedContent(values);
 			using (var client = new HttpClient())
 			using (var formData = new MultipartFormDataContent())
 			using (var fileStream = new FileStream(FileName, FileMode.Open))
 			{
-				formData.Add(postData);
+				foreach (var value in values)
+					formData.Add(new StringContent(value.Value), value.Key);
 
 				// "file" parameter name should be the same as the server side input parameter name
 				formData.Add(new StreamContent(fileStream), "file", FileName);
