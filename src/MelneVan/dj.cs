@@ -195,7 +195,6 @@ namespace MelneVan
                 // Using J2534-2 or -3.
                 if (device.selectedDevice.FunctionLibrary.Harness == "MongoosePro_II")
                 {
-                    baud = (int)GetProtocolValue(Globals.an.gv.jp.Protocol);
                     flags = (int)device.Connections[channelIndex].Prompt;
 
                     if (Globals.an.gv.jp.Protocol == ProtocolId.CAN)
