@@ -17,17 +17,17 @@ internal class J2534Library
 	private DisconnectDelegate passThruDisconnect;
 	private ReadMsgsDelegate passThruReadMsgs;
 	private WriteMsgsDelegate passThruWriteMsgs;
-	private ReadMsgDelegate passThruStartPeriodicMsg;
-	private SetupDelegate passThruStopPeriodicMsg;
-	private StartFilterWithConfigDelegate passThruStartMsgFilterWithFlowControl;
+	private StartPeriodicMsgDelegate passThruStartPeriodicMsg;
+	private StopPeriodicMsgDelegate passThruStopPeriodicMsg;
+	private StartFilterWithFlowControlDelegate passThruStartMsgFilterWithFlowControl;
 	private StartFilterDelegate passThruStartMsgFilter;
 	private StopFilterDelegate passThruStopMsgFilter;
-	private SetProtocolDelegate passThruSetProgrammingVoltage;
-	private GetVersionDelegate passThruReadVersion;
+	private SetProgrammingVoltageDelegate passThruSetProgrammingVoltage;
+	private ReadVersionDelegate passThruReadVersion;
 	private LastErrorDelegate passThruGetLastError;
 	private IoctlDelegate passThruIoctl;
-	private ReadVersionDelegate passThruGetNextCarDAQ;
-	private SelectDelegate passThruGetVersion;
+	private GetNextCarDAQDelegate passThruGetNextCarDAQ;
+	private GetVersionDelegate passThruGetVersion;
 
 	[DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
 	private static extern IntPtr LoadLibrary(string lpFileName);
@@ -70,17 +70,17 @@ internal class J2534Library
 		passThruDisconnect = (DisconnectDelegate)GetDelegate(dllHandle, "PassThruDisconnect", typeof(DisconnectDelegate));
 		passThruReadMsgs = (ReadMsgsDelegate)GetDelegate(dllHandle, "PassThruReadMsgs", typeof(ReadMsgsDelegate));
 		passThruWriteMsgs = (WriteMsgsDelegate)GetDelegate(dllHandle, "PassThruWriteMsgs", typeof(WriteMsgsDelegate));
-		passThruStartPeriodicMsg = (ReadMsgDelegate)GetDelegate(dllHandle, "PassThruStartPeriodicMsg", typeof(ReadMsgDelegate));
-		passThruStopPeriodicMsg = (SetupDelegate)GetDelegate(dllHandle, "PassThruStopPeriodicMsg", typeof(SetupDelegate));
-		passThruStartMsgFilterWithFlowControl = (StartFilterWithConfigDelegate)GetDelegate(dllHandle, "PassThruStartMsgFilter", typeof(StartFilterWithConfigDelegate));
+		passThruStartPeriodicMsg = (StartPeriodicMsgDelegate)GetDelegate(dllHandle, "PassThruStartPeriodicMsg", typeof(StartPeriodicMsgDelegate));
+		passThruStopPeriodicMsg = (StopPeriodicMsgDelegate)GetDelegate(dllHandle, "PassThruStopPeriodicMsg", typeof(StopPeriodicMsgDelegate));
+		passThruStartMsgFilterWithFlowControl = (StartFilterWithFlowControlDelegate)GetDelegate(dllHandle, "PassThruStartMsgFilter", typeof(StartFilterWithFlowControlDelegate));
 		passThruStartMsgFilter = (StartFilterDelegate)GetDelegate(dllHandle, "PassThruStartMsgFilter", typeof(StartFilterDelegate));
 		passThruStopMsgFilter = (StopFilterDelegate)GetDelegate(dllHandle, "PassThruStopMsgFilter", typeof(StopFilterDelegate));
-		passThruSetProgrammingVoltage = (SetProtocolDelegate)GetDelegate(dllHandle, "PassThruSetProgrammingVoltage", typeof(SetProtocolDelegate));
-		passThruReadVersion = (GetVersionDelegate)GetDelegate(dllHandle, "PassThruReadVersion", typeof(GetVersionDelegate));
+		passThruSetProgrammingVoltage = (SetProgrammingVoltageDelegate)GetDelegate(dllHandle, "PassThruSetProgrammingVoltage", typeof(SetProgrammingVoltageDelegate));
+		passThruReadVersion = (ReadVersionDelegate)GetDelegate(dllHandle, "PassThruReadVersion", typeof(ReadVersionDelegate));
 		passThruGetLastError = (LastErrorDelegate)GetDelegate(dllHandle, "PassThruGetLastError", typeof(LastErrorDelegate));
 		passThruIoctl = (IoctlDelegate)GetDelegate(dllHandle, "PassThruIoctl", typeof(IoctlDelegate));
-		passThruGetNextCarDAQ = (ReadVersionDelegate)GetDelegate(dllHandle, "PassThruGetNextCarDAQ", typeof(ReadVersionDelegate));
-		passThruGetVersion = (SelectDelegate)GetDelegate(dllHandle, "PassThruGetVersion", typeof(SelectDelegate));
+		passThruGetNextCarDAQ = (GetNextCarDAQDelegate)GetDelegate(dllHandle, "PassThruGetNextCarDAQ", typeof(GetNextCarDAQDelegate));
+		passThruGetVersion = (GetVersionDelegate)GetDelegate(dllHandle, "PassThruGetVersion", typeof(GetVersionDelegate));
 
 		return true;
 	}
@@ -245,11 +245,11 @@ internal class J2534Library
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 	private delegate int WriteMsgsDelegate(uint channelId, [In] PASSTHRU_MSG[] pMsg, ref uint pNumMsgs, uint timeout);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int ReadMsgDelegate(uint channelId, [In] ref PASSTHRU_MSG pMsg, out uint pMsgId, uint timeInterval);
+	private delegate int StartPeriodicMsgDelegate(uint channelId, [In] ref PASSTHRU_MSG pMsg, out uint pMsgId, uint timeInterval);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int SetupDelegate(uint channelId, uint msgId);
+	private delegate int StopPeriodicMsgDelegate(uint channelId, uint msgId);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int StartFilterWithConfigDelegate(uint channelId,
+	private delegate int StartFilterWithFlowControlDelegate(uint channelId,
 		uint filterType,
 		[In] ref PASSTHRU_MSG maskMsg,
 		[In] ref PASSTHRU_MSG patternMsg,
@@ -267,16 +267,16 @@ internal class J2534Library
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 	private delegate int StopFilterDelegate(uint channelId, uint filterId);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int SetProtocolDelegate(uint deviceID, uint pinNum, uint voltage);
+	private delegate int SetProgrammingVoltageDelegate(uint deviceID, uint pinNum, uint voltage);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int GetVersionDelegate(uint deviceID, StringBuilder firmwareVersion, StringBuilder dllVersion, StringBuilder apiVersion);
+	private delegate int ReadVersionDelegate(uint deviceID, StringBuilder firmwareVersion, StringBuilder dllVersion, StringBuilder apiVersion);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 	private delegate int LastErrorDelegate(StringBuilder errorDescription);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 	private delegate int IoctlDelegate(uint handle,
 		uint ioctlId, IntPtr input, IntPtr output);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int ReadVersionDelegate([In, Out] ref IntPtr buffer, out uint deviceCount, [In, Out] ref IntPtr pNameBuf);
+	private delegate int GetNextCarDAQDelegate([In, Out] ref IntPtr buffer, out uint deviceCount, [In, Out] ref IntPtr pNameBuf);
 	[UnmanagedFunctionPointer(CallingConvention.StdCall)]
-	private delegate int SelectDelegate(IntPtr firmwareVersion, IntPtr dllVersion, IntPtr apiVersion);
+	private delegate int GetVersionDelegate(IntPtr firmwareVersion, IntPtr dllVersion, IntPtr apiVersion);
 }
