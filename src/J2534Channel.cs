@@ -157,22 +157,13 @@ internal class J2534Channel
 
 	private void ConvPassThruMsg(ref PASSTHRU_MSG p_passThurMsg, PassThruMsg passThruMsg)
 	{
-		ProtocolId protocolId = passThruMsg.protocolId;
-
-		uint protocolID = (uint)protocolId;
-		p_passThurMsg.ProtocolID = protocolID;
-
-		uint rxStatus = passThruMsg.rxStatus;
-		p_passThurMsg.RxStatus = rxStatus;
-
-		uint txFlags = passThruMsg.txFlags;
-		p_passThurMsg.TxFlags = txFlags;
-
+		p_passThurMsg.ProtocolID = (uint)passThruMsg.protocolId;
+		p_passThurMsg.RxStatus = passThruMsg.rxStatus;
+		p_passThurMsg.TxFlags = passThruMsg.txFlags;
 		p_passThurMsg.Timestamp = passThruMsg.timestamp;
 
 		p_passThurMsg.DataSize = passThruMsg.dataSize;
-		uint extraDataIndex = passThruMsg.extraDataIndex;
-		p_passThurMsg.ExtraDataIndex = extraDataIndex;
+		p_passThurMsg.ExtraDataIndex = passThruMsg.extraDataIndex;
 
 		Buffer.BlockCopy(passThruMsg.data, 0, p_passThurMsg.Data, 0, (int)passThruMsg.dataSize);
 	}
@@ -180,23 +171,11 @@ internal class J2534Channel
 	private void ConvPASSTHRU_MSG(ref PassThruMsg passThruMsg, PASSTHRU_MSG p_passThurMsg)
 	{
 		// Allocate memory
-		uint num = p_passThurMsg.DataSize;
-		passThruMsg = new PassThruMsg(num);
+		passThruMsg = new PassThruMsg(p_passThurMsg.DataSize);
 
-		PassThruMsg passThruMsg2 = passThruMsg;
-
-		uint num2 = p_passThurMsg.ProtocolID;
-		ProtocolId protocolId = (ProtocolId)num2;
-		passThruMsg2.protocolId = protocolId;
-
-		PassThruMsg passThruMsg3 = passThruMsg;
-		uint rxStatus = p_passThurMsg.RxStatus;
-		passThruMsg3.rxStatus = rxStatus;
-
-		PassThruMsg passThruMsg4 = passThruMsg;
-		uint txFlags = p_passThurMsg.TxFlags;
-		passThruMsg4.txFlags = txFlags;
-
+		passThruMsg.protocolId = (ProtocolId)p_passThurMsg.ProtocolID;
+		passThruMsg.rxStatus = p_passThurMsg.RxStatus;
+		passThruMsg.txFlags = p_passThurMsg.TxFlags;
 		passThruMsg.timestamp = p_passThurMsg.Timestamp;
 
 		passThruMsg.dataSize = p_passThurMsg.DataSize;
