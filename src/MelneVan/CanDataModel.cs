@@ -188,9 +188,8 @@ namespace MelneVan
         {
             try
             {
-                int flags = default(int);
+                int flags = 0;
                 int baud = (int)GetProtocolValue(Globals.an.gv.jp.Protocol); // The protocol's bit rate.
-                flags = 0;
 
                 // Using J2534-2 or -3.
                 if (device.selectedDevice.FunctionLibrary.Harness == "MongoosePro_II")
@@ -237,8 +236,8 @@ namespace MelneVan
                     pPatternMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(J2534DotNet.V0404.PassThruMsg)));
                     pFlowControlMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(J2534DotNet.V0404.PassThruMsg)));
 
-                    Marshal.StructureToPtr(pPatternMsg_v4, (IntPtr)(pPatternMsg), false);
-                    Marshal.StructureToPtr(pFlowControlMsg_v4, (IntPtr)(pFlowControlMsg), false);
+                    Marshal.StructureToPtr(pPatternMsg_v4, pPatternMsg, false);
+                    Marshal.StructureToPtr(pFlowControlMsg_v4, pFlowControlMsg, false);
                     Marshal.StructureToPtr(new J2534DotNet.V0404.PassThruMsg(0, J2534DotNet.V0404.RxStatus.ISO15765_FIRST_FRAME, J2534DotNet.V0404.TxFlag.NONE, J2534DotNet.V0404.ProtocolID.SW_ISO15765_PS, 0x0), pMaskMsg, false);
                 }
                 else
@@ -255,13 +254,13 @@ namespace MelneVan
                     pPatternMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg)));
                     pFlowControlMsg = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PassThruMsg)));
 
-                    Marshal.StructureToPtr(pPatternMsg_v22, (IntPtr)(pPatternMsg), false);
-                    Marshal.StructureToPtr(pFlowControlMsg_v22, (IntPtr)(pFlowControlMsg), false);
+                    Marshal.StructureToPtr(pPatternMsg_v22, pPatternMsg, false);
+                    Marshal.StructureToPtr(pFlowControlMsg_v22, pFlowControlMsg, false);
                     Marshal.StructureToPtr(new PassThruMsg(ProtocolId.SW_ISO15765_PS, RxFlag.ISO15765_FIRST_FRAME, 0x0), pMaskMsg, false);
                 }
 
                 //Start setup filter to IDs.
-                var result = device.selectedDevice.StartMsgFilter(Filter.PASS_FILTER, pMaskMsg, pPatternMsg, pFlowControlMsg, ref filterId);
+                device.selectedDevice.StartMsgFilter(Filter.PASS_FILTER, pMaskMsg, pPatternMsg, pFlowControlMsg, ref filterId);
 
                 int n = 0; // Return value to destination DLL, n=0 is no error.
 
@@ -323,8 +322,7 @@ namespace MelneVan
                     device1.InitializeLibrary(); // It's the same dll as was first used, now re-inited.
 
                     AddStatus(device.LogPrefix + Lang.DeviceDisconnected + " (Forced!)");
-                    var eventArgs = new PropertyChangedEventArgs("ConnectButtonText");
-                    PropertyChanged?.Invoke(this, eventArgs);
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("ConnectButtonText"));
 
                     return;
                 }
