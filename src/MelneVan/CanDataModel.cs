@@ -189,7 +189,7 @@ namespace MelneVan
             try
             {
                 int flags = 0;
-                int baud = (int)GetProtocolValue(Globals.an.gv.jp.Protocol); // The protocol's bit rate.
+                int baud = (int)GetBitRate(Globals.an.gv.jp.Protocol);
 
                 // Using J2534-2 or -3.
                 if (device.selectedDevice.FunctionLibrary.Harness == "MongoosePro_II")
@@ -361,8 +361,8 @@ namespace MelneVan
             }
         }
 
-        // Convert ProtocolId to uint.
-        internal static uint GetProtocolValue(ProtocolId p)
+        // The protocol's bit rate.
+        internal static uint GetBitRate(ProtocolId p)
         {
             switch (p)
             {

@@ -219,9 +219,9 @@ public class CanDataModelTests : IDisposable
 	[Fact]
 	public void GivesTheDefaultBitRateOfAProtocol()
 	{
-		Assert.Equal(93000u, CanDataModel.GetProtocolValue(ProtocolId.J1850VPW));
-		Assert.Equal(33000u, CanDataModel.GetProtocolValue(ProtocolId.SW_CAN_PS));
-		Assert.Equal(8192u, CanDataModel.GetProtocolValue(ProtocolId.ANALOG_IN));
-		Assert.Equal(500000u, CanDataModel.GetProtocolValue((ProtocolId)0x1234));
+		Assert.Equal(93000u, CanDataModel.GetBitRate(ProtocolId.J1850VPW));
+		Assert.Equal(33000u, CanDataModel.GetBitRate(ProtocolId.SW_CAN_PS));
+		Assert.Equal(8192u, CanDataModel.GetBitRate(ProtocolId.ANALOG_IN));
+		Assert.Equal(500000u, CanDataModel.GetBitRate((ProtocolId)0x1234));
 	}
 }
