@@ -36,11 +36,11 @@ namespace MelneVan
 			{
 				using (ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Create))
 				{
-					ZipArchiveEntry readmeEntry = archive.CreateEntry(filePath, CompressionLevel.Optimal);
+					ZipArchiveEntry traceEntry = archive.CreateEntry(filePath, CompressionLevel.Optimal);
 					FileStream fs = new FileStream(filePath, FileMode.Open);
 					using (BinaryReader r = new BinaryReader(fs))
 					{
-						using (BinaryWriter w = new BinaryWriter(readmeEntry.Open()))
+						using (BinaryWriter w = new BinaryWriter(traceEntry.Open()))
 						{
 							w.Write(r.ReadBytes((int)r.BaseStream.Length));
 						}
